@@ -1,0 +1,7 @@
+namespace EvmeTor.Market.Assist.Service
+{
+    public interface IDataServiceBuilder
+    {
+        MQDataService Build();
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace EvmeTor.DataService.vposDataUploadService.Exceptions
+{
+    public class WebApiException : Exception
+    {
+        public WebApiException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}
