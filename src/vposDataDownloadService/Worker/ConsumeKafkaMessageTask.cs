@@ -65,6 +65,8 @@ namespace EvmeTor.DataService.vposDataDownloadService.Worker
             string receiverId = clientId;
             kafkaService = new KafkaMonitor(bootstrapServers, clientId);
             kafkaService.AddConsumer(kafkaTopic, groupName, receiverId, FnProcessConsumeMessage, null);
+            kafkaService.AddConsumer(TopicConsumerMap.TOPIC_APP_DATASERVICE_VPOSDATA_PING, groupName, receiverId, TopicConsumerMap.LetConsumer(TopicConsumerMap.TOPIC_APP_DATASERVICE_VPOSDATA_PING), TopicProducerMap.LetProducer(TopicProducerMap.TOPIC_APP_DATASERVICE_VPOSDATA_PING_REPLY));
+            kafkaService.AddConsumer(TopicConsumerMap.TOPIC_APP_DATASERVICE_VPOSDATA_UPLOAD_CONFIRMATION, groupName, receiverId, TopicConsumerMap.LetConsumer(TopicConsumerMap.TOPIC_APP_DATASERVICE_VPOSDATA_UPLOAD_CONFIRMATION), TopicProducerMap.LetProducer(TopicProducerMap.TOPIC_APP_DATASERVICE_VPOSDATA_UPLOAD_CONFIRMATION_REPLY));
 
             SignalRClient.Instance.Init(kafkaService);
             SignalRClient.Instance.RefreshConfiguration(config);
