@@ -5,7 +5,8 @@ using EvmeTor.DataService.vposDataUploadService.Enums;
 using Newtonsoft.Json.Linq;
 using Quartz;
 using Quartz.Impl;
-using System;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace EvmeTor.DataService.vposDataDownloadService.Tests
@@ -62,7 +63,7 @@ namespace EvmeTor.DataService.vposDataDownloadService.Tests
         {
             using (var sub = ServiceFixture.Run("mosquitto_sub", $"-h 127.0.0.1 -p 1883 -t {Broadcast} -C 1 -W 30", true))
             {
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
                 fixture.Produce(KafkaMonitor.TOPIC_RECV_DOWNLOAD, storeKey, $"[{ServiceFixture.StoreMessage(2001, true)}]");
 
                 Assert.StartsWith("[{\"mc_aid\":2001,", sub.StandardOutput.ReadLine());
@@ -134,15 +135,15 @@ namespace EvmeTor.DataService.vposDataDownloadService.Tests
         }
 
         [Fact]
-        public void ClockInJobClocksIn()
+        public async Task ClockInJobClocksIn()
         {
-            var scheduler = new StdSchedulerFactory().GetScheduler().Result;
-            scheduler.Start().Wait();
+            var scheduler = await new StdSchedulerFactory().GetScheduler();
+            await scheduler.Start();
             var job = JobBuilder.Create<ClockInJob>().UsingJobData(new JobDataMap { { "imClient", Monitor() } }).Build();
-            scheduler.ScheduleJob(job, TriggerBuilder.Create().StartNow().Build()).Wait();
+            await scheduler.ScheduleJob(job, TriggerBuilder.Create().StartNow().Build());
 
             var clockIn = fixture.Consume("client-loginin", json => (int)json["code"] == 1002);
-            scheduler.Shutdown().Wait();
+            await scheduler.Shutdown();
             Assert.Equal(storeKey, clockIn.Key);
             Assert.Equal(ServiceFixture.StoreId, (long)JObject.Parse(clockIn.Value)["data"]["store"]["store_id"]);
         }
