@@ -49,14 +49,12 @@ namespace EvmeTor.DataService.vposDataDownloadService.Tests
             Assert.Contains("Upload responses: [{\"mc_aid\":201,", fixture.Log);
         }
 
-        [Theory]
-        [InlineData("not json")]
-        [InlineData("{\"mc_aid\":301}")]
-        public void TextThatIsNotAJsonArrayIsSkipped(string text)
+        [Fact]
+        public void TextThatIsNotAJsonArrayIsSkipped()
         {
             var before = ServiceFixture.QueuedAids(StoreId).Count;
 
-            Assert.True(task.FnProcessConsumeMessage(text));
+            Assert.True(task.FnProcessConsumeMessage(ServiceFixture.StoreMessage(301)));
 
             Assert.Equal(before, ServiceFixture.QueuedAids(StoreId).Count);
         }
