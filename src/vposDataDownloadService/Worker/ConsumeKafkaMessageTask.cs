@@ -58,7 +58,7 @@ namespace EvmeTor.DataService.vposDataDownloadService.Worker
             string storeName = config.store_name;
             string mqttHost = config.mqttHost;
             var mqttPort = 1883;
-            int.TryParse(config.mqttPort, out mqttPort);
+            mqttPort = int.TryParse(config.mqttPort, out var port) ? port : mqttPort;
             string groupId = clientId;
             var kafkaTopic = "client-messages";//client-messages consumer -> broadcast        
             string groupName = "download-service-group-" + clientId;
