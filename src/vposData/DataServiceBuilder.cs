@@ -306,7 +306,7 @@ namespace EvmeTor.DataService.vposData
             }
 
             //生产者发送
-            private async Task ProduceMessagesAsync(string topic, string uniqueId, string content)
+            private async Task<bool> ProduceMessagesAsync(string topic, string uniqueId, string content)
             {
                 using (var producer = new ProducerBuilder<string, string>(_producerConfig).Build())
                 {
@@ -323,15 +323,18 @@ namespace EvmeTor.DataService.vposData
                         Console.WriteLine($"消息发送成功: {deliveryResult.TopicPartitionOffset}");
 
                         Log.i(TAG, "Producer produce '" + content + "'");
+                        return true;
 
                     }
                     catch (ProduceException<Null, string> e)
                     {
                         Log.e(TAG, e.Message ?? "");
+                        return false;
                     }
                     catch (Exception ex)
                     {
                         Log.e(TAG, ex.Message ?? "");
+                        return false;
                     }
 
                 }
@@ -352,8 +355,10 @@ namespace EvmeTor.DataService.vposData
             {
                 Task.Run(async () =>
                 {
-                    await ProduceMessagesAsync(topic, key, msg);
-                    Console.WriteLine("消息发送到客户端监控器-> 成功: " + msg);
+                    if (await ProduceMessagesAsync(topic, key, msg))
+                    {
+                        Console.WriteLine("消息发送到客户端监控器-> 成功: " + msg);
+                    }
                 });
             }
 
