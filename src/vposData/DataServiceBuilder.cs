@@ -380,18 +380,17 @@ namespace EvmeTor.DataService.vposData
 
             public override void ReportStatus(ServiceStatus status)
             {
-                var jbody = new JObject();
-                jbody.Add("app_name", Application.ProductName);
-                jbody.Add("app_ver", Application.ProductVersion);
-                jbody.Add("tips", EnumExtractor.GetEnumTips(status));
-                jbody.Add("status", EnumExtractor.GetEnumDesc(status));
-                jbody.Add("store", base.GetStoreInfo());
-                jbody.Add("create_at", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                var body = new JObject();
+                body.Add("app_name", Application.ProductName);
+                body.Add("app_ver", Application.ProductVersion);
+                body.Add("tips", EnumExtractor.GetEnumTips(status));
+                body.Add("status", EnumExtractor.GetEnumDesc(status));
+                body.Add("store", base.GetStoreInfo());
+                body.Add("create_at", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-                var body = jbody;
                 var pckg = new SignalRProtocol<JObject>()
                 {
-                    Code = Convert.ToInt32(1001),
+                    Code = 1001,
                     Msg = "Status from Push Service Client.",
                     Data = body
                 };
@@ -408,18 +407,16 @@ namespace EvmeTor.DataService.vposData
                     return;
                 }
 
-                var bbody = new JObject();
-                bbody.Add("create_at", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                bbody.Add("message", msg);
-                bbody.Add("store", store);
-                bbody.Add("app_name", Application.ProductName);
-                bbody.Add("app_ver", Application.ProductVersion);
-
-                var body = bbody;
+                var body = new JObject();
+                body.Add("create_at", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                body.Add("message", msg);
+                body.Add("store", store);
+                body.Add("app_name", Application.ProductName);
+                body.Add("app_ver", Application.ProductVersion);
 
                 var pckg = new SignalRProtocol<JObject>()
                 {
-                    Code = Convert.ToInt32(1000),
+                    Code = 1000,
                     Msg = "Report message.",
                     Data = body
                 };
@@ -437,18 +434,16 @@ namespace EvmeTor.DataService.vposData
                     return;
                 }
 
-                var ccbody = new JObject();
-                ccbody.Add("create_at", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                ccbody.Add("message", "Clock in");
-                ccbody.Add("store", store);
-                ccbody.Add("app_name", Application.ProductName);
-                ccbody.Add("app_ver", Application.ProductVersion);
-
-                var body = ccbody;
+                var body = new JObject();
+                body.Add("create_at", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                body.Add("message", "Clock in");
+                body.Add("store", store);
+                body.Add("app_name", Application.ProductName);
+                body.Add("app_ver", Application.ProductVersion);
 
                 var pckg = new SignalRProtocol<JObject>()
                 {
-                    Code = Convert.ToInt32(1002),
+                    Code = 1002,
                     Msg = "The act of clocking in",
                     Data = body
                 };
@@ -479,7 +474,7 @@ namespace EvmeTor.DataService.vposData
                             var consumerResult = consumer.Consume(cts.Token);
                             string messageKey = consumerResult.Message.Key;
                             string receiveMessage = consumerResult.Message.Value;
-                            if (consumerResult.Message.Key.ToLower() == ("Broadcast").ToLower())
+                            if (consumerResult.Message.Key.ToLower() == "broadcast")
                             {
                                 mainFlow.ConsumptionActionHandler?.Invoke(receiveMessage);
                                 consumer.Commit(consumerResult);
@@ -549,9 +544,6 @@ namespace EvmeTor.DataService.vposData
                 {
                     var it = topicAllKv[i].Value;
                     var topic = topicAllKv[i].Key;
-                    var fnConsumptionAction = topicAllKv[i].Value.ConsumptionActionHandler;
-                    var fnReply = topicAllKv[i].Value.ReplyHandler;
-                    int id = i;
                     // 启动消费任务并添加到任务列表
                     var task = Task.Run(() => ConsumerTaskWork(it, cts.Token, topic));
                     consumerTasks.Add(task);
