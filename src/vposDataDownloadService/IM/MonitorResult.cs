@@ -79,7 +79,7 @@ namespace EvmeTor.DataService.vposDataDownloadService.IM
             return this;
         }
 
-        public void Replay()
+        public void Reply()
         {
             if ((int)_monitorResultCode > 0)
             {

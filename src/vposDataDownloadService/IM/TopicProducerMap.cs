@@ -23,38 +23,34 @@ namespace EvmeTor.DataService.vposDataDownloadService.IM
 
         private static readonly Dictionary<string, Func<ServiceMonitor, string, string, bool>> TopicProducerDict = new Dictionary<string, Func<ServiceMonitor, string, string, bool>>()
         {
-            { TOPIC_APP_DATASERVICE_VPOSDATA_UPLOAD_CONFIRMATION_REPLY, OnReplayUploadConfirmation },
+            { TOPIC_APP_DATASERVICE_VPOSDATA_UPLOAD_CONFIRMATION_REPLY, OnReplyUploadConfirmation },
             { TOPIC_APP_DATASERVICE_VPOSDATA_PING_REPLY, PongProducer }
         };
 
-        private static bool OnReplayUploadConfirmation(ServiceMonitor imClient, string key, string fromMsg)
+        private static bool OnReplyUploadConfirmation(ServiceMonitor imClient, string key, string fromMsg)
         {
-            var cfg = imClient.LoadConfig();
-            var storeConfig = (GlobalConfiguration)cfg;
+            var storeConfig = (GlobalConfiguration)imClient.LoadConfig();
             var marketId = storeConfig.store_id;
             MarketServiceImpl marketService = new MarketServiceImpl();
             String cloudUrl = null;
             String endpoint = null;
             JToken requestBody = null;
-            var key1 = key;
+            var traceId = key;
             try
             {
                 var jsonObject = JObject.Parse(fromMsg);
-                key1 = jsonObject.SelectToken("$.traceId")?.ToObject<string>() ?? string.Empty;
+                traceId = jsonObject.SelectToken("$.traceId")?.ToObject<string>() ?? string.Empty;
             }
             catch (JsonReaderException)
             {
                 Log.e(TAG, "'traceId' not found.");
             }
 
-            var monitorResultBuilder = MonitorResult.CreateBuilder();
-
-
-            var monitorResult = monitorResultBuilder.Build();
+            var monitorResult = MonitorResult.CreateBuilder().Build();
             monitorResult.WithImClient(imClient)
                 .ProcessAction(MonitorAction.CLICK_UPLOAD_CONFIRMATION)
                 .SubscribeTopic(TOPIC_APP_DATASERVICE_VPOSDATA_PING_REPLY)
-                .Trace(key1)
+                .Trace(traceId)
                 .SpecifyClient(key)
                 .FromMarket(marketId)
                 .StatusCode(MonitorResultCode.SERVICE_REPORT_ERR)
@@ -68,49 +64,49 @@ namespace EvmeTor.DataService.vposDataDownloadService.IM
             }
             catch (Exception e)
             {
-                monitorResult.ReportMessage("Invalid json format.\r\n"+e.Message).Replay();
+                monitorResult.ReportMessage("Invalid json format.\r\n"+e.Message).Reply();
                 return false;
             }
             if (string.IsNullOrEmpty(cloudUrl) || string.IsNullOrEmpty(endpoint))
             {
                 var replyErr = "Invalid parameters from client monitor message.\r\nPlease verify the parameters passed by the upload confirmation feature.";
-                monitorResult.ReportMessage(replyErr).Replay();
+                monitorResult.ReportMessage(replyErr).Reply();
 
                 return false;
             }
             if (requestBody == null)
             {
                 var replyErr = "Invalid 'request_body' from client monitor message.\r\nThe request body cannot be null. ";
-                monitorResult.ReportMessage(replyErr).Replay();
+                monitorResult.ReportMessage(replyErr).Reply();
                 return false;
             }
-            var uploadConfiramtionDto = JSON.ParseObject<UploadConfirmationDTO>(fromMsg);
-            uploadConfiramtionDto.MarketId = marketId;
-            if (uploadConfiramtionDto.RequestBody != null)
+            var uploadConfirmationDto = JSON.ParseObject<UploadConfirmationDTO>(fromMsg);
+            uploadConfirmationDto.MarketId = marketId;
+            if (uploadConfirmationDto.RequestBody != null)
             {
-                uploadConfiramtionDto.RequestBody.Add("mkt_id", marketId);
+                uploadConfirmationDto.RequestBody.Add("mkt_id", marketId);
             }
             JObject respJson = null;
             try
             {
-                respJson = marketService.OnUploadConfirmation(uploadConfiramtionDto);
+                respJson = marketService.OnUploadConfirmation(uploadConfirmationDto);
             }
             catch (WebApiException webApiEx)
             {
                 var replyErr = "Web API Exception occurred while processing upload confirmation: " + webApiEx.Message;
-                monitorResult.ReportMessage(replyErr).Replay();
+                monitorResult.ReportMessage(replyErr).Reply();
                 return false;
             }
             if (respJson == null)
             {
-                monitorResult.ReportMessage("Failed to process upload confirmation message.").Replay();
+                monitorResult.ReportMessage("Failed to process upload confirmation message.").Reply();
                 return false;
             }
 
             monitorResult.SetData(respJson)
                 .StatusCode(MonitorResultCode.SUCCESS)
                 .ReportMessage("Upload Confirmation completed.")
-                .Replay();
+                .Reply();
             return true;
 
         }
@@ -118,16 +114,14 @@ namespace EvmeTor.DataService.vposDataDownloadService.IM
 
         private static bool PongProducer(ServiceMonitor imClient, string key, string fromMsg)
         {
-            var cfg = imClient.LoadConfig();
-            var storeConfig = (GlobalConfiguration)cfg;
+            var storeConfig = (GlobalConfiguration)imClient.LoadConfig();
             var marketId = storeConfig.store_id;
-            var monitorResultBuilder = MonitorResult.CreateBuilder();
-            var monitorResult = monitorResultBuilder.Build();
-            var key1 = key;
+            var monitorResult = MonitorResult.CreateBuilder().Build();
+            var traceId = key;
             try
             {
                 var jsonObject = JObject.Parse(fromMsg);
-                key1 = jsonObject.SelectToken("$.traceId")?.ToObject<string>() ?? string.Empty;
+                traceId = jsonObject.SelectToken("$.traceId")?.ToObject<string>() ?? string.Empty;
             }
             catch (JsonReaderException)
             {
@@ -136,12 +130,12 @@ namespace EvmeTor.DataService.vposDataDownloadService.IM
             monitorResult.WithImClient(imClient)
                 .ProcessAction(MonitorAction.CLICK_PING)
                 .SubscribeTopic(TOPIC_APP_DATASERVICE_VPOSDATA_PING_REPLY)
-                .Trace(key1)
+                .Trace(traceId)
                 .FromMarket(marketId)
                 .StatusCode(MonitorResultCode.SUCCESS)
                 .ReportMessage("Pong message.")
                 .SpecifyClient(key)
-                .Replay();
+                .Reply();
             return true;
 
         }
@@ -177,16 +171,16 @@ namespace EvmeTor.DataService.vposDataDownloadService.IM
                 { "app_name", Application.ProductName },
                 { "app_ver", Application.ProductVersion },
                 { "result", jsonObject },
-                { "status_code", 0 },
+                { "status_code", (int)MonitorResultCode.SUCCESS },
                 { "trace_id", key }
             };
-            var jsonObject1 = new JObject
+            var replyJsonObject = new JObject
             {
                 { "code", code },
                 { "msg", message },
                 { "data", dataJsonObject }
             };
-            var jsonStr = jsonObject1.ToString(Formatting.None);
+            var jsonStr = replyJsonObject.ToString(Formatting.None);
             if (imClient == null)
                 return;
             imClient.SendPlainText(TOPIC_APP_DATASERVICE_VPOSDATA_PING_REPLY, key, jsonStr);
@@ -205,7 +199,7 @@ namespace EvmeTor.DataService.vposDataDownloadService.IM
                 { "mkt_id", mktId },
                 { "app_name", Application.ProductName },
                 { "app_ver", Application.ProductVersion },
-                { "status_code", errCode ?? 9999 },
+                { "status_code", errCode ?? (int)MonitorResultCode.SERVICE_REPORT_ERR },
                 { "trace_id", key }
             };
             var jsonObject = new JObject
