@@ -55,12 +55,10 @@ namespace EvmeTor.DataService.vposDataDownloadService.Worker
 
             var bootstrapServers = config.kafkaServerIp;
             string clientId = Convert.ToString(config.store_id);
-            string storeName = config.store_name;
             string mqttHost = config.mqttHost;
-            var mqttPort = 1883;
-            mqttPort = int.TryParse(config.mqttPort, out var port) ? port : mqttPort;
+            var mqttPort = int.TryParse(config.mqttPort, out var port) ? port : 1883;
             string groupId = clientId;
-            var kafkaTopic = "client-messages";//client-messages consumer -> broadcast        
+            var kafkaTopic = KafkaMonitor.TOPIC_RECV_DOWNLOAD;//client-messages consumer -> broadcast        
             string groupName = "download-service-group-" + clientId;
             string receiverId = clientId;
             kafkaService = new KafkaMonitor(bootstrapServers, clientId);
@@ -116,7 +114,7 @@ namespace EvmeTor.DataService.vposDataDownloadService.Worker
                         Task.Run(async () =>
                         {
                             await mqtt.SendBroadcastAsync(MQTT_TOPIC_TO_WEBBKOFF, json);
-                            Log.i(TAG, "📨 (MQTT)Send message to topic 'web/backoffice/webbkoff/group/broadcast'. ↑" + TrafficDisplayUtil.GetSizeDesc(json));
+                            Log.i(TAG, $"📨 (MQTT)Send message to topic '{MQTT_TOPIC_TO_WEBBKOFF}'. ↑" + TrafficDisplayUtil.GetSizeDesc(json));
                         });
                         return true;
                     });
@@ -139,7 +137,7 @@ namespace EvmeTor.DataService.vposDataDownloadService.Worker
                 {
                     if (this.mqtt != null)
                     {
-                        await this.mqtt?.DisposeAsync();
+                        await this.mqtt.DisposeAsync();
                     }
                 });
             }
@@ -150,12 +148,11 @@ namespace EvmeTor.DataService.vposDataDownloadService.Worker
             Console.WriteLine("================== kafka receive message ================");
             Console.WriteLine(receiveStr);
             Console.WriteLine("=========================================================");
-            Log.i(TAG, $"(Kafka)Received message. ↓" + TrafficDisplayUtil.GetSizeDesc(receiveStr));
-            var jsonStr = receiveStr;
-            JArray jsonObject = null;
+            Log.i(TAG, "(Kafka)Received message. ↓" + TrafficDisplayUtil.GetSizeDesc(receiveStr));
+            JArray jsonArray = null;
             try
             {
-                jsonObject = JArray.Parse(jsonStr);
+                jsonArray = JArray.Parse(receiveStr);
             }
             catch (Exception ex)
             {
@@ -164,10 +161,10 @@ namespace EvmeTor.DataService.vposDataDownloadService.Worker
             }
 
 
-            if (jsonObject == null)
+            if (jsonArray == null)
                 return true;
             // 获取需要的内容消息
-            var uploadRespTokenList = jsonObject.Where(tk =>
+            var uploadRespTokenList = jsonArray.Where(tk =>
             {
                 var isUploadResp = tk.SelectToken("$.is_upload_resp")?.ToObject<bool>() ?? false;
                 return isUploadResp;
@@ -179,7 +176,7 @@ namespace EvmeTor.DataService.vposDataDownloadService.Worker
                 cloudErrorMsgService.OnProcessUploadedResponses(uploadRespList);
             }
 
-            var messageTokenList = jsonObject.Where(tk =>
+            var messageTokenList = jsonArray.Where(tk =>
             {
                 var isUploadResp = tk.SelectToken("$.is_upload_resp")?.ToObject<bool>() ?? false;
                 return !isUploadResp;
@@ -188,9 +185,6 @@ namespace EvmeTor.DataService.vposDataDownloadService.Worker
             {
                 return true;
             }
-            var messageIdList = messageTokenList
-                .Select(jtoken => jtoken.SelectToken("$.mc_aid").ToObject<long>())
-                .ToList();
             var inCsMsgBoList = messageTokenList.Select(jtoken =>
             {
                 var data = jtoken.SelectToken("$.mc_data").ToObject<string>();
@@ -207,17 +201,14 @@ namespace EvmeTor.DataService.vposDataDownloadService.Worker
                     StoreId = Convert.ToInt32(mktId)
                 };
             }).ToList();
-            var flag = OnProcessConsumeMsg(inCsMsgBoList);
-            return flag;
+            return OnProcessConsumeMsg(inCsMsgBoList);
         }
 
 
         public virtual bool OnProcessConsumeMsg(List<InCsMsgBO> items)
         {
             // 预处理数据 - 将消息存储入“待下载”队列，待定时执行下载
-            var addFlag = processInMsgService.AddPendingRecord(items);
-
-            return addFlag;
+            return processInMsgService.AddPendingRecord(items);
         }
 
 
@@ -282,7 +273,7 @@ namespace EvmeTor.DataService.vposDataDownloadService.Worker
                 throw;
             }
 
-            Log.i(TAG, $"The scheduler has been started.");
+            Log.i(TAG, "The scheduler has been started.");
 
             Console.WriteLine("调度器已启动，按任意键退出...");
         }
